@@ -22,7 +22,7 @@ launch() {
     mkdir -p "$game" "$HOME" && cp -r bin/. "$game" && (cd "$game" && eval "$2")
     rm -f "$root/box"
     # The game writes to the same pipe, so this waits for it too.
-    out=$(cd "$HOME" && mono "$game/Launcher.exe"; echo $? > "$root/rc")
+    out=$(cd "$HOME" && timeout 60 mono "$game/Launcher.exe"; echo $? > "$root/rc")
     rc=$(< "$root/rc")
     box=no
     [ -e "$root/box" ] && box=yes
