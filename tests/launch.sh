@@ -32,8 +32,10 @@ check() {
     if eval "$1"; then passed=$((passed + 1)); else failed=$((failed + 1)); echo "FAIL $case: $1"; fi
 }
 
-# value KEY TEXT: the key under HKCU\Software\Classes holds a value TEXT.
-value() { grep -sqF ">$2</value>" "$HOME/.mono/registry/CurrentUser/software/classes/$1/values.xml"; }
+# The folder of a key under HKCU\Software\Classes in Mono's registry.
+key() { echo "$HOME/.mono/registry/CurrentUser/software/classes/$1"; }
+# value KEY TEXT: the key holds a value TEXT.
+value() { grep -sqF ">$2</value>" "$(key "$1")/values.xml"; }
 
 launch missing 'rm Uran.dll'
 check '[ $box = yes ] && [ $rc = 1 ]'
@@ -50,11 +52,11 @@ check 'value typelib/$ctl/2.1 StubCtl && value typelib/$ctl/2.1/0/win32 "$game/C
 check 'value "clsid/{d8958ac7-80f9-4281-b7c2-24b048241606}" StubCtl.Tree.2'
 check 'value "clsid/{d8958ac7-80f9-4281-b7c2-24b048241606}/inprocserver32" "$game/COMCTL32.OCX"'
 check 'value stubdlg.dialog "{E80F881B-604B-4DEC-9BEA-C57778394469}"'
-check '[ ! -e "$HOME/.mono/registry/CurrentUser/software/classes/clsid/{88a37705-d062-4ca2-bd6f-1b928fc9ef34}" ]'
+check '[ ! -e "$(key "clsid/{88a37705-d062-4ca2-bd6f-1b928fc9ef34}")" ]'
 
 launch notypelib 'echo "not a type library" > COMCTL32.OCX'
 check '[ $box = yes ] && [ $rc = 0 ] && [[ $out == *PS2* ]]'
-check 'value typelib/$dlg/1.2 StubDlg && [ ! -e "$HOME/.mono/registry/CurrentUser/software/classes/typelib/$ctl" ]'
+check 'value typelib/$dlg/1.2 StubDlg && [ ! -e "$(key typelib/$ctl)" ]'
 
 echo "$passed passed, $failed failed"
 [ $failed = 0 ]
