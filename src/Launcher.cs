@@ -32,6 +32,7 @@ internal class Launcher
         // SYSKIND in TLIBATTR, giving the major and minor version numbers.
         short ver = Marshal.ReadInt16(pLib, 24);
         short rev = Marshal.ReadInt16(pLib, 26);
+        lib.ReleaseTLibAttr(pLib);
         // Example: GUID {AB..}, version 1.2 gives "TypeLib\{AB..}\1.2", written under
         // HKCU\Software\Classes so no admin rights are needed.
         string libKey = "TypeLib\\{" + libId.ToString().ToUpper() + "}\\" + ver + "." + rev;

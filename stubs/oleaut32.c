@@ -120,7 +120,7 @@ static int doc(Obj *o, int index, uint16_t **name, uint16_t **docs, int *help, u
 }
 
 static void *libvt[] = { qi, addref, release, count, typeinfo, notimpl, notimpl, libattr, notimpl,
-    doc, notimpl, notimpl, notimpl };
+    doc, notimpl, notimpl, releaseattr };
 static void *infovt[] = { qi, addref, release, typeattr, notimpl, notimpl, notimpl, notimpl, notimpl,
     notimpl, notimpl, notimpl, doc, notimpl, notimpl, notimpl, notimpl, notimpl, notimpl,
     releaseattr, notimpl, notimpl };
