@@ -61,14 +61,14 @@ internal class Launcher
             }
             string clsid = "{" + ta.guid.ToString().ToUpper() + "}";
             t.GetDocumentation(-1, out string cname, out string cdocs, out int chelpId, out string chelpfile);
-            string progId = name + "." + cname;
+            string versionIndependentProgId = name + "." + cname;
             // Example: library "MSComDlg", class "CommonDialog", major version 1 gives
             // "MSComDlg.CommonDialog" and "MSComDlg.CommonDialog.1".
-            string versionIndependentId = progId + "." + ver;
+            string progId = versionIndependentProgId + "." + ver;
             string clsidKey = @"Software\Classes\CLSID\" + clsid;
 
             using (var k = Registry.CurrentUser.CreateSubKey(clsidKey))
-                k.SetValue(null, progId);
+                k.SetValue(null, versionIndependentProgId);
             using (var k = Registry.CurrentUser.CreateSubKey(clsidKey + "\\InprocServer32"))
             {
                 k.SetValue(null, ocx);
@@ -77,22 +77,22 @@ internal class Launcher
                 k.SetValue("ThreadingModel", "Apartment");
             }
             using (var k = Registry.CurrentUser.CreateSubKey(clsidKey))
-                k.SetValue("ProgID", versionIndependentId);
+                k.SetValue("ProgID", progId);
             using (var k = Registry.CurrentUser.CreateSubKey(clsidKey))
-                k.SetValue("VersionIndependentProgID", progId);
+                k.SetValue("VersionIndependentProgID", versionIndependentProgId);
             using (var k = Registry.CurrentUser.CreateSubKey(clsidKey))
                 k.SetValue("TypeLib", "{" + libId.ToString().ToUpper() + "}");
 
-            using (var k = Registry.CurrentUser.CreateSubKey(@"Software\Classes\" + versionIndependentId))
-            {
-                k.SetValue(null, cname);
-                k.SetValue("CLSID", clsid);
-            }
             using (var k = Registry.CurrentUser.CreateSubKey(@"Software\Classes\" + progId))
             {
                 k.SetValue(null, cname);
                 k.SetValue("CLSID", clsid);
-                k.SetValue("CurVer", versionIndependentId);
+            }
+            using (var k = Registry.CurrentUser.CreateSubKey(@"Software\Classes\" + versionIndependentProgId))
+            {
+                k.SetValue(null, cname);
+                k.SetValue("CLSID", clsid);
+                k.SetValue("CurVer", progId);
             }
             // Releases the TYPEATTR on the coclass path; the skip path above releases its own.
             t.ReleaseTypeAttr(pTa);
