@@ -30,12 +30,12 @@ internal class Launcher
         Guid libId = (Guid)Marshal.PtrToStructure(pLib, typeof(Guid));
         // Offsets 24 and 26 follow the 16-byte library GUID, the 4-byte LCID and the 4-byte
         // SYSKIND in TLIBATTR, giving the major and minor version numbers.
-        short ver = Marshal.ReadInt16(pLib, 24);
-        short rev = Marshal.ReadInt16(pLib, 26);
+        short majorVersion = Marshal.ReadInt16(pLib, 24);
+        short minorVersion = Marshal.ReadInt16(pLib, 26);
         lib.ReleaseTLibAttr(pLib);
         // Example: GUID {AB..}, version 1.2 gives "TypeLib\{AB..}\1.2", written under
         // HKCU\Software\Classes so no admin rights are needed.
-        string libKey = "TypeLib\\{" + libId.ToString().ToUpper() + "}\\" + ver + "." + rev;
+        string libKey = "TypeLib\\{" + libId.ToString().ToUpper() + "}\\" + majorVersion + "." + minorVersion;
         using (var k = Registry.CurrentUser.CreateSubKey(@"Software\Classes\" + libKey))
             if (k != null) k.SetValue(null, name);
         using (var k = Registry.CurrentUser.CreateSubKey(@"Software\Classes\" + libKey + "\\0\\win32"))
@@ -64,7 +64,7 @@ internal class Launcher
             string versionIndependentProgId = name + "." + cname;
             // Example: library "MSComDlg", class "CommonDialog", major version 1 gives
             // "MSComDlg.CommonDialog" and "MSComDlg.CommonDialog.1".
-            string progId = versionIndependentProgId + "." + ver;
+            string progId = versionIndependentProgId + "." + majorVersion;
             string clsidKey = @"Software\Classes\CLSID\" + clsid;
 
             using (var k = Registry.CurrentUser.CreateSubKey(clsidKey))
